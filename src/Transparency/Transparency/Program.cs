@@ -49,7 +49,7 @@ namespace Transparency
                         for (int i = 0; i < sourceImage.Width; i++)
                             for (int j = 0; j < sourceImage.Height; j++)
                             {
-                                System.Drawing.Color c = sourceImage.GetPixel(i, j);
+                                Color c = sourceImage.GetPixel(i, j);
                                 c = Color.FromArgb(255 - c.R, 0, 0, 0);
                                 targetImage.SetPixel(i, j, c);
                                 if ((i * sourceImage.Height + j) % Math.Max(1, progress / 10) == 0) // update the progress every 10%
@@ -82,7 +82,7 @@ namespace Transparency
             {
                 for (int j = 0; j < bm.Height; j++)
                 {
-                    System.Drawing.Color c = bm.GetPixel(i, j);
+                    Color c = bm.GetPixel(i, j);
                     // Grayscale
                     int temp = (int)((c.R * 0.3) + (c.G * 0.59) + (c.B * 0.11));
                     bm.SetPixel(i, j, Color.FromArgb(temp, temp, temp));
@@ -98,7 +98,7 @@ namespace Transparency
             {
                 for (int j = 0; j < bm.Height; j++)
                 {
-                    System.Drawing.Color c = bm.GetPixel(i, j);
+                    Color c = bm.GetPixel(i, j);
                     // Use a linear stretching algorithm
                     int temp = (int)((c.R - min) * (255 / (max - min)));
                     bm.SetPixel(i, j, Color.FromArgb(temp, temp, temp));
@@ -118,7 +118,7 @@ namespace Transparency
             for (int i = 0; i < bm.Width; i++)
                 for (int j = 0; j < bm.Height; j++)
                 {
-                    System.Drawing.Color c = bm.GetPixel(i, j);
+                    Color c = bm.GetPixel(i, j);
                     temp = (int)((c.R * 0.3) + (c.G * 0.59) + (c.B * 0.11));
                     bm.SetPixel(i, j, Color.FromArgb(temp, temp, temp));
                     hist[temp]++;
@@ -147,7 +147,7 @@ namespace Transparency
             for (int i = 0; i < bm.Width; i++)
                 for (int j = 0; j < bm.Height; j++)
                 {
-                    System.Drawing.Color c = bm.GetPixel(i, j);
+                    Color c = bm.GetPixel(i, j);
                     // Calculate the mapping function, round it to an integer, and store it
                     int final_pixel_value = (int)Math.Round(((hist[c.R] - min) / normable_constant) * 255);
                     bm.SetPixel(i, j, Color.FromArgb(final_pixel_value, final_pixel_value, final_pixel_value));
