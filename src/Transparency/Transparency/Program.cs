@@ -140,7 +140,7 @@ namespace Transparency
             }
 
             // Get a normalized constant for the calculations. This will be ((width * height) - min)
-            double normable_constant = (double)bm.Width * bm.Height - min;
+            double normalising_constant = (double)bm.Width * bm.Height - min;
 
             // Now, go back through, and set the new value of every pixel by:
             // f(u) = round(((hist(u) - min) / adjusted_width_height)  * 255)
@@ -149,7 +149,7 @@ namespace Transparency
                 {
                     Color c = bm.GetPixel(i, j);
                     // Calculate the mapping function, round it to an integer, and store it
-                    int final_pixel_value = (int)Math.Round(((hist[c.R] - min) / normable_constant) * 255);
+                    int final_pixel_value = (int)Math.Round(((hist[c.R] - min) / normalising_constant) * 255);
                     bm.SetPixel(i, j, Color.FromArgb(final_pixel_value, final_pixel_value, final_pixel_value));
                 }
         }
